@@ -115,8 +115,8 @@ public class PackageTests
 		Assert.Empty(Directory.GetFiles(temp));
 	}
 
-	// Runs work on a thread of its own with a message loop's apartment; every open window other
-	// than an unshown form goes to onWindow from a timer started before the work.
+	// Runs work on an STA thread of its own; a timer started before the work hands every visible
+	// open window to onWindow.
 	static void RunWithTimer(Action<Form> onWindow, Action work)
 	{
 		Exception failure = null;
