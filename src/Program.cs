@@ -231,8 +231,22 @@ namespace WSSWebServicePackager
 			{
                
             }
+            bool discoFailed=dosText.ExitCode!=0;
+            dosText.Close();
             discoFilePath=tempPath + "\\" + discoFile;
 			wsdlFilePath=tempPath + "\\" + wsdlFile;
+
+			// A wrong or unreachable address leaves the .disco or .wsdl unwritten (Mono's disco.exe
+			// still exits with 0): Temp is cleared and the run stops with a message.
+			if(discoFailed || File.Exists(discoFilePath)==false || File.Exists(wsdlFilePath)==false)
+			{
+				foreach (string file in Directory.GetFiles(tempPath)) 
+				{
+					File.Delete(file);
+				}
+				MessageBox.Show("disco.exe could not generate the files from this URL.");
+				return;
+			}
 
 			StreamReader discoSourceStream=File.OpenText(discoFilePath);
 			string strDiscoXml=discoSourceStream.ReadToEnd();

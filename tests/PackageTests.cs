@@ -77,28 +77,17 @@ public class PackageTests
 	[Fact]
 	public void GenerateWritesBothPagesWithTheAddressesWrittenAtRequestTime()
 	{
-		// The program as built beside the tests, with disco.exe; not the test runner's shadow copy.
-		string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WSSWebServicePackager.exe");
-		string temp = Path.Combine(Path.GetDirectoryName(program), "Temp");
 		string folder = NewFolder();
 		string discoPage = Path.Combine(folder, "UploadFiledisco.aspx"), wsdlPage = Path.Combine(folder, "UploadFilewsdl.aspx");
-		var start = new ProcessStartInfo("mono", "\"" + program + "\"") { UseShellExecute = false };
-		start.EnvironmentVariables["MONO_IOMAP"] = "all";
-		using (Process running = Process.Start(start))
-			try
-			{
-				string window = Xdotool("search --sync --name ^Package$").Split('\n')[0];
-				// Points inside the path field and the button, from the designer code.
-				Xdotool("mousemove --window " + window + " 20 147 click 1 type --delay 20 " + folder);
-				Xdotool("mousemove --window " + window + " 188 195 click 1");
-				for (int wait = 0; wait < 600 && !(File.Exists(discoPage) && File.Exists(wsdlPage)
-					&& Directory.GetFiles(temp).Length == 0); wait++)
-					Thread.Sleep(100);
-			}
-			finally
-			{
-				running.Kill();
-			}
+		RunProgram((running, window) =>
+		{
+			// Points inside the path field and the button, from the designer code.
+			Xdotool("mousemove --window " + window + " 20 147 click 1 type --delay 20 " + folder);
+			Xdotool("mousemove --window " + window + " 188 195 click 1");
+			for (int wait = 0; wait < 600 && !(File.Exists(discoPage) && File.Exists(wsdlPage)
+				&& Directory.GetFiles(Temp).Length == 0); wait++)
+				Thread.Sleep(100);
+		});
 		string disco = File.ReadAllText(discoPage), wsdl = File.ReadAllText(wsdlPage);
 		foreach (string page in new[] { disco, wsdl })
 		{
@@ -112,7 +101,49 @@ public class PackageTests
 		Assert.DoesNotContain(Address, disco);
 		Assert.Contains("<soap:address location" + atRequestTime + "),Response.Output); %> />", wsdl);
 		Assert.Contains("<soap12:address location" + atRequestTime + "),Response.Output); %> />", wsdl);
-		Assert.Empty(Directory.GetFiles(temp));
+		Assert.Empty(Directory.GetFiles(Temp));
+	}
+
+	[Fact]
+	public void GenerateStopsWithItsMessageWhenDiscoWritesNoFiles()
+	{
+		bool exited = true;
+		RunProgram((running, window) =>
+		{
+			// An address with no service behind it, typed over the one in the address field.
+			Xdotool("mousemove --window " + window + " 20 50 click 1 key ctrl+a type --delay 20 " + Address.Replace("UploadFile", "Missing"));
+			Xdotool("mousemove --window " + window + " 20 147 click 1 type --delay 20 " + NewFolder());
+			// Waits for the message box: a top-level window that was not open before the click.
+			string windows = Xdotool("search --onlyvisible --maxdepth 1 --name ^");
+			Xdotool("mousemove --window " + window + " 188 195 click 1");
+			for (int wait = 0; wait < 600 && !running.HasExited
+				&& Xdotool("search --onlyvisible --maxdepth 1 --name ^") == windows; wait++)
+				Thread.Sleep(100);
+			exited = running.HasExited;
+		});
+		Assert.False(exited, "the program ended instead of showing its message");
+		Assert.Empty(Directory.GetFiles(Temp));
+	}
+
+	// Temp beside the program as built with the tests.
+	static readonly string Temp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp");
+
+	// Starts the program as built beside the tests, with disco.exe (not the test runner's shadow
+	// copy), hands it and its window to work, then ends it.
+	static void RunProgram(Action<Process, string> work)
+	{
+		var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WSSWebServicePackager.exe") + "\"") { UseShellExecute = false };
+		start.EnvironmentVariables["MONO_IOMAP"] = "all";
+		using (Process running = Process.Start(start))
+			try
+			{
+				work(running, Xdotool("search --sync --name ^Package$").Split('\n')[0]);
+			}
+			finally
+			{
+				if (!running.HasExited)
+					running.Kill();
+			}
 	}
 
 	// Runs work on an STA thread of its own; a timer started before the work hands every visible
