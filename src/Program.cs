@@ -145,8 +145,8 @@ namespace WSSWebServicePackager
 
 		private void btnBrowse_Click(object sender, System.EventArgs e)
 		{
-			fbrPathToISAPI.ShowDialog();
-			txtPathToISAPI.Text=fbrPathToISAPI.SelectedPath;
+			if(fbrPathToISAPI.ShowDialog()==DialogResult.OK)
+				txtPathToISAPI.Text=fbrPathToISAPI.SelectedPath;
 		}
 
 		[STAThread]
