@@ -221,18 +221,18 @@ namespace WSSWebServicePackager
 			ProcessInfo.WorkingDirectory=tempPath;
             ProcessInfo.FileName = Application.StartupPath + "\\disco.exe";
             ProcessInfo.Arguments = strArgument;
-            Process dosText;
-            dosText = Process.Start(ProcessInfo);
+            Process discoProcess;
+            discoProcess = Process.Start(ProcessInfo);
 
             // Blocks until disco.exe finishes, because the .disco and .wsdl files it writes into
             // Temp are read immediately after; the loop polls without sleeping, so the form does
             // not repaint while it runs.
-            while(dosText.HasExited==false) 
+            while(discoProcess.HasExited==false) 
 			{
                
             }
-            bool discoFailed=dosText.ExitCode!=0;
-            dosText.Close();
+            bool discoFailed=discoProcess.ExitCode!=0;
+            discoProcess.Close();
             discoFilePath=tempPath + "\\" + discoFile;
 			wsdlFilePath=tempPath + "\\" + wsdlFile;
 
