@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using WSSWebServicePackager;
 using Xunit;
 
-// The jobs of the program's window. The start, Browse and the folder check run in this process
+// What the program's window does. The start, Browse and the folder check run in this process
 // through the form's own code; Generate and Upload Files needs the program's own folder (Temp,
 // disco.exe), so it runs the built program and works its window as a user does.
 public class PackageTests
